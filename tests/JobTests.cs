@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 using GalveLio;
+using GalveLio.Stubs;
 using Xunit;
 
 // One class, so the tests that set the process-wide WebRequest.DefaultWebProxy never run in parallel.
@@ -16,11 +17,31 @@ public class JobTests
         return port;
     }
 
+    static readonly int StubPort = StartStub();
+
+    static int StartStub()
+    {
+        int port = FreePort();
+        AuthStub.Start(port);
+        return port;
+    }
+
+    static Authentication ThroughStub()
+    {
+        WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + StubPort);
+        return new Authentication();
+    }
+
+    static string NewProduct()
+    {
+        return "Tëst" + Guid.NewGuid().ToString("N");
+    }
+
     [Fact]
     public void SerialIsCreatedOnceAndReplacedBySetSerial()
     {
         Authentication auth = new Authentication();
-        string product = "Test" + Guid.NewGuid().ToString("N");
+        string product = NewProduct();
 
         string serial = auth.Get_Serial(product);
         Assert.Matches("^[0-9]{15}$", serial);
@@ -51,10 +72,46 @@ public class JobTests
     {
         WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + FreePort());
 
-        Response resp = new Authentication().Login("user", "pass", "Test" + Guid.NewGuid().ToString("N"));
+        Response resp = new Authentication().Login("user", "pass", NewProduct());
 
         Assert.Equal("ERROR", resp.Status);
         Assert.False(string.IsNullOrEmpty(resp.Error));
         Assert.Null(resp.Message);
+    }
+
+    [Fact]
+    public void LoginSendsTheMachineSerialAndIsRefused()
+    {
+        Authentication auth = ThroughStub();
+        string product = NewProduct();
+
+        Response resp = auth.Login("user", "pass", product);
+
+        Assert.NotEqual("ERROR", resp.Status);
+        Assert.Equal("REFUSED: no licence for " + product + " on serial " + auth.Get_Serial(product), resp.Message);
+    }
+
+    [Fact]
+    public void UserDetailsAreKeptPerUserAndDecodedByTheirCharset()
+    {
+        Authentication auth = ThroughStub();
+        string product = NewProduct();
+
+        auth.SetUserDetails("zoe", "pass", product, "Zoë", "Brontë", "zoe@example.com");
+        auth.SetUserDetails("jurgen", "pass", product, "Jürgen", "Müller", "jm@example.com");
+
+        Assert.Equal("Zoë Brontë <zoe@example.com>", auth.GetUserDetails("zoe", "pass", product).Message);
+        Assert.Equal("Jürgen Müller <jm@example.com>", auth.GetUserDetails("jurgen", "pass", product).Message);
+    }
+
+    [Fact]
+    public void UpdateSendsSerialAndTransferAndIsRefused()
+    {
+        Authentication auth = ThroughStub();
+        string product = NewProduct();
+
+        Response resp = auth.Update("user", "pass", 7, product);
+
+        Assert.Equal("REFUSED: no licence transfer 7 for " + product + " on serial " + auth.Get_Serial(product), resp.Message);
     }
 }
