@@ -19,7 +19,7 @@ namespace GalveLio.Stubs
             Thread.Sleep(Timeout.Infinite);
         }
 
-        // Serves on a background thread: reach it through a proxy set to http://127.0.0.1:port.
+        // Serves one request at a time on a background thread: reach it through a proxy set to http://127.0.0.1:port.
         public static void Start(int port)
         {
             HttpListener listener = new HttpListener();
@@ -45,14 +45,12 @@ namespace GalveLio.Stubs
                     text = "REFUSED: no licence transfer " + query["transfer"] + " for " + query["product"] + " on serial " + query["serial"];
                     break;
                 case "/auth/update_user_details.php":
-                    lock (Details)
-                        Details[user] = query["firstname"] + " " + query["lastname"] + " <" + query["email"] + ">";
+                    Details[user] = query["firstname"] + " " + query["lastname"] + " <" + query["email"] + ">";
                     text = "OK: details saved for " + query["username"];
                     break;
                 case "/auth/check_user_details.php":
-                    lock (Details)
-                        if (!Details.TryGetValue(user, out text))
-                            text = "No details for " + query["username"];
+                    if (!Details.TryGetValue(user, out text))
+                        text = "No details for " + query["username"];
                     encoding = Encoding.GetEncoding("iso-8859-1");
                     context.Response.ContentType = "text/plain; charset=iso-8859-1";
                     break;
