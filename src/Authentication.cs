@@ -19,7 +19,7 @@ namespace GalveLio
 
             try
             {
-                byte[] response = client.DownloadData("http://www.zalbevia.com/auth/login.php?" + "product=" + Uri.EscapeDataString(Product) + "&username=" + Uri.EscapeDataString(Username) + "&password=" + Uri.EscapeDataString(Password) + "&serial=" + Uri.EscapeDataString(Serial) + "&os=" + Uri.EscapeDataString(Environment.OSVersion.ToString()));
+                byte[] response = client.DownloadData("https://www.zalbevia.com/auth/login.php?" + "product=" + Uri.EscapeDataString(Product) + "&username=" + Uri.EscapeDataString(Username) + "&password=" + Uri.EscapeDataString(Password) + "&serial=" + Uri.EscapeDataString(Serial) + "&os=" + Uri.EscapeDataString(Environment.OSVersion.ToString()));
 
                 ContentType ctype = new ContentType(client.ResponseHeaders[HttpResponseHeader.ContentType]);
 
@@ -45,7 +45,7 @@ namespace GalveLio
 
             try
             {
-                byte[] response = client.DownloadData("http://www.zalbevia.com/auth/check_user_details.php?" + "product=" + Uri.EscapeDataString(Product) + "&username=" + Uri.EscapeDataString(Username) + "&password=" + Uri.EscapeDataString(Password));
+                byte[] response = client.DownloadData("https://www.zalbevia.com/auth/check_user_details.php?" + "product=" + Uri.EscapeDataString(Product) + "&username=" + Uri.EscapeDataString(Username) + "&password=" + Uri.EscapeDataString(Password));
 
                 ContentType ctype = new ContentType(client.ResponseHeaders[HttpResponseHeader.ContentType]);
 
@@ -71,7 +71,7 @@ namespace GalveLio
 
             try
             {
-                byte[] response = client.DownloadData("http://www.zalbevia.com/auth/update_user_details.php?" + "product=" + Uri.EscapeDataString(Product) + "&username=" + Uri.EscapeDataString(Username) + "&password=" + Uri.EscapeDataString(Password) + "&firstname=" + Uri.EscapeDataString(FirstName) + "&lastname=" + Uri.EscapeDataString(LastName) + "&email=" + Uri.EscapeDataString(eMail));
+                byte[] response = client.DownloadData("https://www.zalbevia.com/auth/update_user_details.php?" + "product=" + Uri.EscapeDataString(Product) + "&username=" + Uri.EscapeDataString(Username) + "&password=" + Uri.EscapeDataString(Password) + "&firstname=" + Uri.EscapeDataString(FirstName) + "&lastname=" + Uri.EscapeDataString(LastName) + "&email=" + Uri.EscapeDataString(eMail));
 
                 ContentType ctype = new ContentType(client.ResponseHeaders[HttpResponseHeader.ContentType]);
 
@@ -99,7 +99,7 @@ namespace GalveLio
 
             try
             {
-                byte[] response = client.DownloadData("http://www.zalbevia.com/auth/update.php?" + "product=" + Uri.EscapeDataString(Product) + "&username=" + Uri.EscapeDataString(Username) + "&password=" + Uri.EscapeDataString(Password) + "&serial=" + Uri.EscapeDataString(Serial) + "&transfer=" + Transfer + "&os=" + Uri.EscapeDataString(Environment.OSVersion.ToString()));
+                byte[] response = client.DownloadData("https://www.zalbevia.com/auth/update.php?" + "product=" + Uri.EscapeDataString(Product) + "&username=" + Uri.EscapeDataString(Username) + "&password=" + Uri.EscapeDataString(Password) + "&serial=" + Uri.EscapeDataString(Serial) + "&transfer=" + Transfer + "&os=" + Uri.EscapeDataString(Environment.OSVersion.ToString()));
 
                 ContentType ctype = new ContentType(client.ResponseHeaders[HttpResponseHeader.ContentType]);
 

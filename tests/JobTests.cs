@@ -8,26 +8,19 @@ using Xunit;
 // One class, so the tests that set the process-wide WebRequest.DefaultWebProxy never run in parallel.
 public class JobTests
 {
-    static int FreePort()
-    {
-        TcpListener socket = new TcpListener(IPAddress.Loopback, 0);
-        socket.Start();
-        int port = ((IPEndPoint)socket.LocalEndpoint).Port;
-        socket.Stop();
-        return port;
-    }
-
     static readonly int StubPort = StartStub();
 
     static int StartStub()
     {
-        int port = FreePort();
+        int port = AuthStub.FreePort();
         AuthStub.Start(port);
         return port;
     }
 
+    // Trusts the stand-in's own certificate alone.
     static Authentication ThroughStub()
     {
+        ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => certificate.GetCertHashString() == AuthStub.Certificate.GetCertHashString();
         WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + StubPort);
         return new Authentication();
     }
@@ -70,7 +63,7 @@ public class JobTests
     [Fact]
     public void UnreachableServerGivesErrorResponse()
     {
-        WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + FreePort());
+        WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + AuthStub.FreePort());
 
         Response resp = new Authentication().Login("user", "pass", NewProduct());
 
